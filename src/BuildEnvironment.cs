@@ -268,9 +268,7 @@ namespace HTML_PageBuilder
                     int lastIndex = replacementValue.IndexOf(endQuery, index);
                     if (lastIndex < 0 || lastIndex >= replacementValue.Length)
                     {
-                        // With no end marker the section runs to the end minus one character, e.g.
-                        // value length 50 gives Substring(index, 49 - index).
-                        lastIndex = replacementValue.Length - 1; // No End Tag found, so include the rest of the value
+                        lastIndex = replacementValue.Length; // No End Tag found, so include the rest of the value
                     }
                     replacementValue = replacementValue.Substring(index, lastIndex - index);
                 }
@@ -284,13 +282,17 @@ namespace HTML_PageBuilder
             else
             {
                 // $CURPAGE in the key or value is replaced by the page path in both '/' and '\'
-                // forms, so either separator style in the frame matches.
+                // forms, so either separator style in the frame matches; a page without a folder
+                // has one form, replaced once.
                 if (replacementKey.Contains(curPageID) || replacementValue.Contains(curPageID))
                 {
                     string wpath = srcPath.Replace('\\', '/');
                     string spath = srcPath.Replace('/', '\\');
                     htmlBuilder.Replace(replacementKey.Replace(curPageID, wpath), replacementValue.Replace(curPageID, wpath));
-                    htmlBuilder.Replace(replacementKey.Replace(curPageID, spath), replacementValue.Replace(curPageID, spath));
+                    if (spath != wpath)
+                    {
+                        htmlBuilder.Replace(replacementKey.Replace(curPageID, spath), replacementValue.Replace(curPageID, spath));
+                    }
                 }
                 else
                 {

@@ -58,11 +58,11 @@ namespace HTML_PageBuilder
                                 Program.Debug("Replace-Rule " + name + "::" + rule + "");
                             } else
                             {
-                                // Parameter names and values are lower-cased here, which also
-                                // lower-cases folder names; rule keys and values keep their case.
+                                // Parameter names are lower-cased here; values, such as folder
+                                // names, and rule keys and values keep their case.
                                 bool valid = result.InterpretParameter(
                                                                      name.Trim(new char[] { '"' }).ToLower(), 
-                                                                     rule.Trim(new char[] { '"' }).ToLower()
+                                                                     rule.Trim(new char[] { '"' })
                                                                      );
                                 Program.Debug((valid ? "Valid" : "Invalid") + " parameter " + name + "::" + rule + "");
                             }

@@ -32,8 +32,11 @@ namespace HTML_PageBuilder
             baseDirPath = curDir + dirChar;
             baseDir = new DirectoryInfo(baseDirPath);
 
-            ReadConfig();
-            UpdateBaseFolder();
+            int result = ReadConfig();
+            if (result != 0 || (result = UpdateBaseFolder()) != 0)
+            {
+                return result;
+            }
             buildEnv = new BuildEnvironment(config, baseDirPath, srcDir, buildDir, frameFile);
 
             SetupWatchers();
@@ -52,8 +55,11 @@ namespace HTML_PageBuilder
                     reinitFlag = false;
                     Debug("Reinitiating!");
                     Debug("=====================================");
-                    ReadConfig();
-                    UpdateBaseFolder();
+                    result = ReadConfig();
+                    if (result != 0 || (result = UpdateBaseFolder()) != 0)
+                    {
+                        return result;
+                    }
                     SetupWatchers();
                     // A new environment is created after re-reading config, so folders, rules and
                     // the frame come from the new settings.
@@ -101,7 +107,9 @@ namespace HTML_PageBuilder
             Debug("Source folder expected at '" + baseDirPath + config.SourceFolder + "'!");
             Debug("Build folder expected at '" + baseDirPath + config.BuildFolder + "'!");
 
-            srcDir = new DirectoryInfo(baseDirPath + config.SourceFolder);
+            // Without a trailing separator, so FullName plus one separator is where relative page
+            // names start.
+            srcDir = new DirectoryInfo(Path.TrimEndingDirectorySeparator(baseDirPath + config.SourceFolder));
             if (srcDir == null || !srcDir.Exists)
             {
                 return Error("Source Folder '" + baseDirPath + config.SourceFolder + "' not found!", 1);
@@ -150,7 +158,7 @@ namespace HTML_PageBuilder
             // Only the base folder itself is watched; source changes come from the recursive
             // source watcher.
             mainWatcher.IncludeSubdirectories = false; // Non-Recursive
-            mainWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+            mainWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite;
 
             mainWatcher.Changed += new FileSystemEventHandler(BaseFolderChanged);
             mainWatcher.Created += new FileSystemEventHandler(BaseFolderChanged);
@@ -163,7 +171,7 @@ namespace HTML_PageBuilder
             sourceWatcher = new FileSystemWatcher(srcDir.FullName, "*.html");
 
             sourceWatcher.IncludeSubdirectories = true; // Recursive
-            sourceWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+            sourceWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite;
 
             sourceWatcher.Changed += new FileSystemEventHandler(SourceFolderChanged);
             sourceWatcher.Created += new FileSystemEventHandler(SourceFolderChanged);
@@ -181,8 +189,7 @@ namespace HTML_PageBuilder
         private static int rebuildTimeout = 100; // In Milliseconds
 
         /// <summary>
-        /// Runs on a watcher thread. A rename registers the old-named output as deleted, though
-        /// e.FullPath holds the new name here.
+        /// Runs on a watcher thread. A rename registers the old-named output as deleted.
         /// </summary>
         public static void SourceFolderChanged(Object source, FileSystemEventArgs e)
         {
@@ -191,7 +198,8 @@ namespace HTML_PageBuilder
             {
                 // Strips the source folder prefix and separator, matching the relative names used
                 // in Build.
-                buildEnv.RegisterDeletedSourceFile(e.FullPath.Substring(srcDir.FullName.Length+1));
+                string deletedPath = e is RenamedEventArgs renamed ? renamed.OldFullPath : e.FullPath;
+                buildEnv.RegisterDeletedSourceFile(deletedPath.Substring(srcDir.FullName.Length+1));
             }
             rebuildFlag = true;
         }
