@@ -47,9 +47,10 @@ namespace HTML_PageBuilder.Tests
 
             Run run = new Run();
             run.process = new Process { StartInfo = info };
-            run.process.OutputDataReceived += (sender, e) => { lock (run.output) { run.output.AppendLine(e.Data); } };
+            DataReceivedEventHandler append = (sender, e) => { lock (run.output) { run.output.AppendLine(e.Data); } };
+            run.process.OutputDataReceived += append;
+            run.process.ErrorDataReceived += append;
             run.process.Start();
-            run.process.ErrorDataReceived += (sender, e) => { lock (run.output) { run.output.AppendLine(e.Data); } };
             run.process.BeginOutputReadLine();
             run.process.BeginErrorReadLine();
             return run;
