@@ -10,7 +10,7 @@ namespace HTML_PageBuilder
         public static bool IsPathValid(string pathString)
         {
             Uri pathUri;
-            var isValidPath = Uri.TryCreate(pathString, UriKind.RelativeOrAbsolute, out pathUri) && pathUri != null && pathUri.IsLoopback;
+            var isValidPath = Uri.TryCreate(pathString, UriKind.RelativeOrAbsolute, out pathUri) && pathUri != null && (!pathUri.IsAbsoluteUri || pathUri.IsLoopback);
             return isValidPath;
         }
 

@@ -93,6 +93,7 @@ namespace HTML_PageBuilder.Tests
             Assert.Equal("../y.png", PathUtility.MakePathRelative("a/b/c.html", "a/y.png"));
             Assert.Equal("..\\css\\s.css", PathUtility.MakePathRelative("blog/post.html", "css\\s.css"));
             Assert.Equal("", PathUtility.MakePathRelative("blog/post.html", "blog/post.html"));
+            Assert.True(PathUtility.IsPathValid("css/site.css"));
         }
     }
 }
