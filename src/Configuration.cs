@@ -46,25 +46,25 @@ namespace HTML_PageBuilder
                         else
                         {
                             string name = splitResult[0].Trim();
-                            string rule = splitResult[1].Trim();
+                            string value = splitResult[1].Trim();
 
                             if (result.isReplaceField)
                             {
                                 result.replacementRules.Add(new Rule(
                                                             name.Trim(new char[] { '"' }), 
-                                                            rule.Trim(new char[] { '"' })
+                                                            value.Trim(new char[] { '"' })
                                                            )
                                                            );
-                                Program.Debug("Replace-Rule " + name + "::" + rule + "");
+                                Program.Debug("Replace-Rule " + name + "::" + value);
                             } else
                             {
                                 // Parameter names are lower-cased here; values, such as folder
                                 // names, and rule keys and values keep their case.
                                 bool valid = result.InterpretParameter(
                                                                      name.Trim(new char[] { '"' }).ToLower(), 
-                                                                     rule.Trim(new char[] { '"' })
+                                                                     value.Trim(new char[] { '"' })
                                                                      );
-                                Program.Debug((valid ? "Valid" : "Invalid") + " parameter " + name + "::" + rule + "");
+                                Program.Debug((valid ? "Valid" : "Invalid") + " parameter " + name + "::" + value);
                             }
 
                         }
@@ -106,7 +106,7 @@ namespace HTML_PageBuilder
                     return true;
                 case "relativepaths":
                     // Only "true" or "1" enable rewriting; any other value disables it.
-                    replaceRelativePaths = value.ToLower() == "true" || value == "1" ? true : false;
+                    replaceRelativePaths = value.ToLower() == "true" || value == "1";
                     return true;
             }
 
