@@ -10,8 +10,7 @@ namespace HTML_PageBuilder
         public static bool IsPathValid(string pathString)
         {
             Uri pathUri;
-            var isValidPath = Uri.TryCreate(pathString, UriKind.RelativeOrAbsolute, out pathUri) && pathUri != null && (!pathUri.IsAbsoluteUri || pathUri.IsLoopback);
-            return isValidPath;
+            return Uri.TryCreate(pathString, UriKind.RelativeOrAbsolute, out pathUri) && pathUri != null && (!pathUri.IsAbsoluteUri || pathUri.IsLoopback);
         }
 
         public static bool IsLocalPath(string path)

@@ -27,9 +27,7 @@ namespace HTML_PageBuilder
             Debug("(C) Sam Example 2017");
             Debug("=====================================");
 
-            string curDir = Environment.CurrentDirectory;
-            char dirChar = Path.DirectorySeparatorChar;
-            baseDirPath = curDir + dirChar;
+            baseDirPath = Environment.CurrentDirectory + Path.DirectorySeparatorChar;
             baseDir = new DirectoryInfo(baseDirPath);
 
             int result = ReadConfig();
